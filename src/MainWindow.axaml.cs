@@ -1,0 +1,424 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Input;
+using Avalonia.Input.GestureRecognizers;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Bygdeinventering_Pro.Controls;
+using Bygdeinventering_Pro.Models;
+using System;
+using System.Collections.Generic;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
+
+namespace Bygdeinventering_Pro
+{
+    public partial class MainWindow : Window
+    {
+        private double _zoomLevel = 0.35;
+        private readonly List<BuildingLabel> _labels = new();
+        private readonly Dictionary<string, List<string>> _labelGroups = new();
+        private readonly List<Line> _connectionLines = new();
+        private readonly Dictionary<Line, (BuildingLabel From, BuildingLabel To)> _lineConnections = new();
+        private readonly Dictionary<BuildingLabel, BuildingLabel> _parentOf = new();
+        private readonly Color[] _groupColors = { Colors.Blue, Colors.Green, Colors.Red, Colors.Purple, Colors.Orange, Colors.Brown, Colors.Teal, Colors.Magenta };
+        private readonly List<By> _byar = new();
+        private By? _currentBy;
+        private bool _isLoadingState = false;
+        private bool _isDarkTheme = false;
+        private string? _lastExportFolder;
+        private string? _lastImportFolder;
+        private bool _isPanning;
+        private bool _gridVisible = true;
+        private Point _lastMousePosition;
+        private double _panOffsetX;
+        private double _panOffsetY;
+        private Point? _zoomFocusScreen;
+        private Point _zoomFocusCanvas;
+        private DispatcherTimer? _zoomResetTimer;
+        private readonly Dictionary<string, (Color BorderColor, Color BackgroundColor)> _typeColors
+            = new()
+            {
+                { "Hus", (Colors.Black, Colors.LightGray) },
+                { "Torp", (Colors.Black, Colors.LightGray) },
+                { "Ägare", (Colors.Black, Colors.LightGray) }
+            };
+        private int _colorIndex;
+        private BuildingLabel? _currentlyDraggedLabel;
+        private BuildingLabel? _currentHoverTarget;
+        private DateTime? _hoverStartTime;
+        private BuildingLabel? _pendingLinkTarget;
+        private bool _buttonDragCompleted;
+        private bool _mapPanelOpen = false;
+        private const double MapPanelHeight = 300;
+
+        private Color GetNextHusColor()
+        {
+            var used = _labels
+                .Where(l => l.LabelText.StartsWith("Hus ", StringComparison.OrdinalIgnoreCase))
+                .Select(l => l.CustomBorderColor)
+                .ToHashSet();
+
+            // Leta första color som inte är i bruk
+            var unused = _husColors.FirstOrDefault(c => !used.Contains(c));
+
+            // Om alla är i bruk, välj utifrån antalet hus
+            return unused != default ? unused : _husColors[_labels.Count(l => l.LabelText.StartsWith("Hus ", StringComparison.OrdinalIgnoreCase)) % _husColors.Length];
+        }
+        public MainWindow()
+        {
+            InitializeComponent();
+            viewbox.RenderTransform = new MatrixTransform(Matrix.CreateScale(_zoomLevel, _zoomLevel));
+            SetupGridBackground();
+
+            mainCanvasBorder.PointerWheelChanged += Canvas_PointerWheelChanged;
+            mainCanvasBorder.PointerPressed += Canvas_PointerPressed;
+            mainCanvasBorder.PointerReleased += Canvas_PointerReleased;
+            mainCanvasBorder.PointerMoved += Canvas_PointerMoved;
+            mainCanvasBorder.GestureRecognizers.Add(new PinchGestureRecognizer());
+            mainCanvasBorder.GestureRecognizers.Add(new ScrollGestureRecognizer
+            {
+                CanHorizontallyScroll = true,
+                CanVerticallyScroll = true
+            });
+            mainCanvasBorder.AddHandler(
+                InputElement.ScrollGestureEvent,
+                OnScrollGesture,
+                RoutingStrategies.Bubble | RoutingStrategies.Direct);
+            mainCanvasBorder.AddHandler(
+                InputElement.ScrollGestureEndedEvent,
+                OnScrollGestureEnded,
+                RoutingStrategies.Bubble | RoutingStrategies.Direct);
+            mainCanvasBorder.AddHandler(
+                InputElement.PinchEvent,
+                OnPinch,
+                RoutingStrategies.Bubble | RoutingStrategies.Direct);
+            KeyDown += Window_KeyDown;
+
+            LoadApplicationState();
+            if (_byar.Count == 0) UpdateByComboBox();
+
+            ApplyTheme(_isDarkTheme);
+        }
+
+        // ────────────────────────────────────────────────────────────────────
+        // Map panel open / close
+        // ────────────────────────────────────────────────────────────────────
+        private void SetMapPanelOpen(bool open)
+        {
+            _mapPanelOpen = open;
+            ((Grid)this.Content).RowDefinitions[4].Height =
+                open ? new GridLength(MapPanelHeight) : new GridLength(0);
+            mapPanelHost.IsVisible = open;
+            txtMapToggle.Text = open
+                ? "▼  Dölj karta  ▼"
+                : "▲  Visa karta (Lantmäteriet)  ▲";
+        }
+
+        private void MapToggleBar_PointerPressed(object? sender, PointerPressedEventArgs e)
+        {
+            SetMapPanelOpen(!_mapPanelOpen);
+        }
+
+        // ────────────────────────────────────────────────────────────────────
+        // Karta (Lantmäteriet)
+        // Öppnar panelen och navigerar till angiven adress.
+        // ────────────────────────────────────────────────────────────────────
+        public void NavigateMap(string url)
+        {
+            if (!_mapPanelOpen) SetMapPanelOpen(true);
+            mapPanelHost.Navigate(url);
+        }
+
+        private void Window_KeyDown(object? sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.F1)
+            {
+                e.Handled = true;
+                MenuItem_Functions_Click(sender, e);
+            }
+            else if (e.Key == Key.P && e.KeyModifiers == KeyModifiers.Control)
+            {
+                e.Handled = true;
+                PrintCanvasAsync();
+            }
+        }
+
+        // ==================== ADD BUILDING BUTTONS ====================
+        private void AddBtn_PointerPressed(object? sender, PointerPressedEventArgs e)
+        {
+            if (!e.GetCurrentPoint(null).Properties.IsLeftButtonPressed) return;
+            if (sender is not Border btn) return;
+
+            string rawType = (btn.Child as TextBlock)?.Text?.Replace("Lägg till ", "") ?? "";
+            if (string.IsNullOrWhiteSpace(rawType)) return;
+            // Normalisera till versal+gemener
+            string type = char.ToUpper(rawType[0])
+                                              + rawType.Substring(1).ToLower();
+
+            // Varna om ingen by är vald
+            if (_currentBy == null)
+            {
+                ShowMessageAsync("Välj eller skapa en by först.", "Ingen by vald");
+                return;
+            }
+
+            // ── 1. AUTO-NUMMER ──────────────────────────────────────────────
+            string text = $"{type} {GetNextNumber(type)}";
+            var newLabel = new BuildingLabel(text) { IsInCanvas = true };
+
+            // ── 2. FORTLÖPANDE HUSFÄRG ──────────────────────────────────────
+            Color border = type == "Hus"
+                ? GetNextHusColor()
+                : _typeColors.TryGetValue(type, out var oldColors) ? oldColors.BorderColor : Colors.Black;
+
+            Color background = _typeColors.TryGetValue(type, out var colors)
+                ? colors.BackgroundColor : Colors.LightGray;
+
+            newLabel.CustomBorderColor = border;
+            newLabel.CustomBackgroundColor = background;
+            newLabel.BorderBrush = new SolidColorBrush(border);
+            newLabel.Background = new SolidColorBrush(background);
+            newLabel.UpdateStatusBoxes();
+
+            SubscribeLabelEvents(newLabel);
+            _labels.Add(newLabel);
+            mainCanvas.Children.Add(newLabel);
+
+            // ── 4. GHOST-DRAG ───────────────────────────────────────────────
+            var pos = e.GetPosition(mainCanvas);
+            PlaceLabel(newLabel,
+                pos.X - newLabel.Width / 2,
+                pos.Y - newLabel.Height / 2);
+
+            _ghostLabel = newLabel;
+            _ghostDragStartPoint = e.GetPosition(null);
+            _ghostDragMoved = false;
+
+            e.Pointer.Capture(this);
+            e.Handled = true;
+
+            StartGhostHoverTimer();
+        }
+
+        // ── Ghost-label drag and drop ────────────────────────────────────────
+        private BuildingLabel? _ghostLabel = null;
+        private Point _ghostDragStartPoint;
+        private bool _ghostDragMoved;
+        private DispatcherTimer? _ghostHoverTimer;
+        private double _pinchStartZoom;
+        private Point _pinchFocusScreen;
+        private Point _pinchFocusCanvas;
+        private bool _pinchActive;
+
+        protected override void OnPointerMoved(PointerEventArgs e)
+        {
+            if (_ghostLabel != null)
+            {
+                Point screenPos = e.GetPosition(null);
+                if (!_ghostDragMoved)
+                {
+                    var maybeMoved = screenPos - _ghostDragStartPoint;
+                    if (System.Math.Abs(maybeMoved.X) > 4 || System.Math.Abs(maybeMoved.Y) > 4)
+                        _ghostDragMoved = true;
+                }
+
+                Point canvasPos = e.GetPosition(mainCanvas);
+                PlaceLabelDuringDrag(_ghostLabel,
+                    canvasPos.X - _ghostLabel.Bounds.Width / 2,
+                    canvasPos.Y - _ghostLabel.Bounds.Height / 2);
+                return;
+            }
+            base.OnPointerMoved(e);
+        }
+
+        protected override void OnPointerReleased(PointerReleasedEventArgs e)
+        {
+            if (_ghostLabel != null)
+            {
+                var label = _ghostLabel;
+                _ghostLabel = null;
+
+                var pendingTarget = _pendingLinkTarget;
+                StopGhostHoverTimer();
+
+                bool dropped = IsPointOnCanvas(e);
+                Point canvasPos = e.GetPosition(mainCanvas);
+
+                e.Pointer.Capture(null);
+
+                // Om vi hovrade över ett torp/hus som väntar på länkning,
+                // bekräfta länkningen direkt.
+                if (pendingTarget != null &&
+                    !ReferenceEquals(pendingTarget, label) &&
+                    dropped)
+                {
+                    PlaceLabel(label,
+                        canvasPos.X - label.Width / 2,
+                        canvasPos.Y - label.Height / 2);
+
+                    foreach (var ln in label.ConnectedLines) UpdateLinePosition(ln);
+
+                    bool isLinked = label.ConnectedLines.Any(ln =>
+                        _lineConnections.TryGetValue(ln, out var p) &&
+                        (ReferenceEquals(p.From, label) && ReferenceEquals(p.To, pendingTarget) ||
+                         ReferenceEquals(p.From, pendingTarget) && ReferenceEquals(p.To, label)));
+
+                    if (!isLinked)
+                    {
+                        LinkLabels(label, pendingTarget);
+                        AnimateLinkConfirmation(label);
+                        AnimateLinkConfirmation(pendingTarget);
+                    }
+
+                    ClearHover();
+                    SaveApplicationState();
+                    return;
+                }
+                // Om släppt utanför karta → kan alltid läggas tillbaka i panelen
+                if (!_ghostDragMoved ||
+                    !dropped)
+                {
+                    mainCanvas.Children.Remove(label);
+                    label.IsInCanvas = false;
+                    unplacedPanel.Children.Add(label);
+                    ClearHover();
+                    SaveApplicationState();
+                    return;
+                }
+
+                // Säkerställ placering och uppdatera linjer
+                PlaceLabel(label,
+                    canvasPos.X - label.Width / 2,
+                    canvasPos.Y - label.Height / 2);
+
+                foreach (var line in label.ConnectedLines)
+                    UpdateLinePosition(line);
+
+                ClearHover();
+
+                SaveApplicationState();
+                return;
+            }
+            base.OnPointerReleased(e);
+        }
+
+        private void StartGhostHoverTimer()
+        {
+            _ghostHoverTimer?.Stop();
+            _ghostHoverTimer = new DispatcherTimer
+            {
+                Interval = TimeSpan.FromMilliseconds(50)
+            };
+            _ghostHoverTimer.Tick += GhostHoverTimer_Tick;
+            _ghostHoverTimer.Start();
+        }
+
+        private void StopGhostHoverTimer()
+        {
+            _ghostHoverTimer?.Stop();
+            _ghostHoverTimer = null;
+        }
+
+        private void GhostHoverTimer_Tick(object? sender, EventArgs e)
+        {
+            var dragging = _ghostLabel ?? _currentlyDraggedLabel;
+            if (dragging == null) { StopGhostHoverTimer(); return; }
+
+            double left = Canvas.GetLeft(dragging);
+            double top = Canvas.GetTop(dragging);
+            double cx = left + dragging.Width / 2;
+            double cy = top + dragging.Height / 2;
+            if (double.IsNaN(cx) || double.IsNaN(cy)) return;
+
+            BuildingLabel? target = null;
+            foreach (Control ctrl in mainCanvas.Children)
+            {
+                if (ctrl is not BuildingLabel candidate ||
+                    ReferenceEquals(candidate, dragging) ||
+                    !candidate.IsInCanvas) continue;
+
+                double l = Canvas.GetLeft(candidate);
+                double t = Canvas.GetTop(candidate);
+                double w = candidate.Width;
+                double h = candidate.Height;
+                if (double.IsNaN(l) || double.IsNaN(t) || double.IsNaN(w) || double.IsNaN(h)) continue;
+
+                if (cx >= l && cx <= l + w && cy >= t && cy <= t + h)
+                {
+                    target = candidate;
+                    break;
+                }
+            }
+
+            if (!ReferenceEquals(target, _currentHoverTarget))
+            {
+                if (_currentHoverTarget != null)
+                    _currentHoverTarget.Background = new SolidColorBrush(_currentHoverTarget.CustomBackgroundColor);
+                dragging.Background = new SolidColorBrush(dragging.CustomBackgroundColor);
+
+                _currentHoverTarget = target;
+                _hoverStartTime = target != null ? DateTime.Now : null;
+                _pendingLinkTarget = null;
+
+                if (target != null)
+                    target.Background = new SolidColorBrush(Color.FromArgb(100, 135, 206, 250));
+            }
+            else if (target != null && _hoverStartTime.HasValue && _pendingLinkTarget == null)
+            {
+                if ((DateTime.Now - _hoverStartTime.Value).TotalSeconds >= 1.0)
+                {
+                    _pendingLinkTarget = target;
+                    dragging.Background = new SolidColorBrush(Color.FromArgb(220, 50, 205, 50));
+
+                    Dispatcher.UIThread.Post(() =>
+                    {
+                        if (dragging == null || target == null) return;
+
+                        bool alreadyLinked = dragging.ConnectedLines.Any(ln =>
+                            _lineConnections.TryGetValue(ln, out var pair) &&
+                            (ReferenceEquals(pair.From, dragging) && ReferenceEquals(pair.To, target) ||
+                             ReferenceEquals(pair.From, target) && ReferenceEquals(pair.To, dragging)));
+
+                        if (!alreadyLinked)
+                        {
+                            LinkLabels(dragging, target);
+                            AnimateLinkConfirmation(dragging);
+                            AnimateLinkConfirmation(target);
+                        }
+
+                        var captured = dragging;
+                        var lastPos = new Point(Canvas.GetLeft(captured), Canvas.GetTop(captured));
+                        var updateTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(30) };
+                        int stableCount = 0;
+
+                        updateTimer.Tick += (_, _) =>
+                        {
+                            foreach (var ln in captured.ConnectedLines) UpdateLinePosition(ln);
+
+                            var curr = new Point(Canvas.GetLeft(captured), Canvas.GetTop(captured));
+                            if (System.Math.Abs(curr.X - lastPos.X) < 0.5 &&
+                                System.Math.Abs(curr.Y - lastPos.Y) < 0.5)
+                                stableCount++;
+                            else
+                                stableCount = 0;
+
+                            lastPos = curr;
+                            if (stableCount >= 5) updateTimer.Stop();
+                        };
+                        updateTimer.Start();
+                    });
+                }
+            }
+        }
+    }
+}
