@@ -48,37 +48,9 @@ namespace Bygdeinventering_Pro
             Grid.SetColumn(photosGrid, 0);
             mainGrid.Children.Add(photosGrid);
 
-            void RefreshPhotoGallery()
-            {
-                photoStack.Children.Clear();
-                foreach (var photo in label.Photos)
-                {
-                    var photoGrid = new Grid();
-                    var img = new Image
-                    {
-                        Width = 250, Height = 250,
-                        Stretch = Avalonia.Media.Stretch.UniformToFill,
-                        Source = LoadBitmap(photo.FilePath)
-                    };
-                    var deleteBtn = new Button
-                    {
-                        Content = "✖", Width = 30, Height = 30,
-                        HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
-                        VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top,
-                        Margin = new Avalonia.Thickness(5),
-                        Background = new SolidColorBrush(Colors.Red, 0.8)
-                    };
-                    deleteBtn.Click += (_, _) =>
-                    {
-                        label.Photos.Remove(photo);
-                        RefreshPhotoGallery();
-                        SaveApplicationState();
-                    };
-                    photoGrid.Children.Add(img);
-                    photoGrid.Children.Add(deleteBtn);
-                    photoStack.Children.Add(photoGrid);
-                }
-            }
+            var ctx = new EditLabelContext { window = this, label = label, dialog = dialog, photoStack = photoStack, isOwner = isOwner };
+            void RefreshPhotoGallery() => ctx.RefreshPhotos();
+            TextBox AddField(string labelText, string value, int height, bool multi = false) => ctx.AddFieldRow(labelText, value, height, multi);
 
             RefreshPhotoGallery();
 
@@ -88,8 +60,9 @@ namespace Bygdeinventering_Pro
             formGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             Grid.SetColumn(formGrid, 2);
             mainGrid.Children.Add(formGrid);
+            ctx.formGrid = formGrid;
 
-            int row = 0;
+            ref int row = ref ctx.row;
             var nameTb = AddField("Namn:", label.LabelText, 0);
             formGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
@@ -128,18 +101,8 @@ namespace Bygdeinventering_Pro
                 Background = new SolidColorBrush(label.CustomBackgroundColor)
             };
 
-            borderColorBtn.Click += (_, _) =>
-            {
-                var dlg = new ColorPickerDialog(label.CustomBorderColor);
-                dlg.Selected += c => borderColorBtn.Background = new SolidColorBrush(c);
-                _ = dlg.ShowDialog(this);
-            };
-            bgColorBtn.Click += (_, _) =>
-            {
-                var dlg = new ColorPickerDialog(label.CustomBackgroundColor);
-                dlg.Selected += c => bgColorBtn.Background = new SolidColorBrush(c);
-                _ = dlg.ShowDialog(this);
-            };
+            borderColorBtn.Click += ctx.OnBorderColorClick;
+            bgColorBtn.Click += ctx.OnBackgroundColorClick;
 
             colorPanel.Children.Add(borderColorBtn);
             colorPanel.Children.Add(bgColorBtn);
@@ -199,29 +162,7 @@ namespace Bygdeinventering_Pro
                     Margin = new Avalonia.Thickness(6, 0, 0, 0),
                     VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
                 };
-                showMapBtn.Click += async (_, _) =>
-                {
-                    if (!double.TryParse(gpsNorthTb.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double north) ||
-                        !double.TryParse(gpsEastTb.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double east))
-                    {
-                        var errDialog = CreateDialog("GPS", 400, 180);
-                        errDialog.Content = new StackPanel
-                        {
-                            Margin = new Avalonia.Thickness(20),
-                            Spacing = 10,
-                            Children =
-                            {
-                                new TextBlock { Text = "Ange giltiga GPS-koordinater först." },
-                                new Button { Content = "OK", Width = 60, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center }
-                            }
-                        };
-                        ((Button)((StackPanel)errDialog.Content).Children[1]).Click += (_, _) => errDialog.Close();
-                        errDialog.Show(this);
-                        return;
-                    }
-                    var map = new MapDialog(north, east, label.LabelText);
-                    await map.ShowDialog(this);
-                };
+                showMapBtn.Click += ctx.OnShowMapClick;
                 Grid.SetColumn(gpsEastTb, 0);
                 eastRow.Children.Add(gpsEastTb);
                 Grid.SetColumn(showMapBtn, 1);
@@ -265,15 +206,7 @@ namespace Bygdeinventering_Pro
 
             var addPhotoBtn = new Button { Content = "Lägg till foto", Height = 30, FontSize = 12, Padding = new Avalonia.Thickness(8, 0), HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Center };
             var printBtn = new Button { Content = "Skriv ut", Width = 70, Height = 30, FontSize = 12, HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Center };
-            printBtn.Click += (_, _) =>
-            {
-                var previewWindow = new PrintPreviewWindow($"Kort: {nameTb.Text}", nameTb.Text, fritextTb.Text, klarCb.IsChecked == true, attGoraTb.Text, label.Photos);
-                previewWindow.Closed += (_, _) =>
-                {
-                    viewportGrid.Focus();
-                };
-                previewWindow.Show(this);
-            };
+            printBtn.Click += ctx.OnPrintClick;
             var okBtn = new Button { Content = "OK", Width = 60, Height = 30, FontSize = 12, HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Center };
             var cancelBtn = new Button { Content = "Avbryt", Width = 70, Height = 30, FontSize = 12, HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Center };
 
@@ -282,59 +215,19 @@ namespace Bygdeinventering_Pro
             actionRow.Children.Add(okBtn);
             actionRow.Children.Add(cancelBtn);
 
-            addPhotoBtn.Click += (_, _) =>
-            {
-                var ofd = new OpenFileDialog { Title = "Välj foto", AllowMultiple = true,
-                    Filters = new List<FileDialogFilter>
-                    {
-                        new FileDialogFilter { Name = "Bilder", Extensions = new List<string> { "png", "jpg", "jpeg", "bmp" } }
-                    } };
-                _ = ofd.ShowAsync(dialog).ContinueWith(t =>
-                {
-                    var result = t.Result;
-                    if (result is { Length: > 0 })
-                    {
-                        foreach (var filePath in result)
-                        {
-                            label.Photos.Add(new PhotoItem { FilePath = filePath, Width = 250, Height = 250 });
-                        }
-                        RefreshPhotoGallery();
-                        SaveApplicationState();
-                    }
-                }, TaskScheduler.FromCurrentSynchronizationContext());
-            };
-            okBtn.Click += (_, _) =>
-            {
-                label.LabelText = nameTb.Text;
-                label.Fritext = fritextTb.Text;
-                label.Klar = klarCb.IsChecked == true;
-                label.AttGora = attGoraTb.Text;
-                label.CustomBorderColor = ((SolidColorBrush)borderColorBtn.Background).Color;
-                label.CustomBackgroundColor = ((SolidColorBrush)bgColorBtn.Background).Color;
-                label.Background = new SolidColorBrush(label.CustomBackgroundColor);
-
-                if (isOwner)
-                {
-                    label.Fran = franTb!.Text;
-                    label.Till = tillTb!.Text;
-                }
-                else
-                {
-                    label.By = byTb!.Text;
-                    if (int.TryParse(byggIdTb!.Text, out int bId)) label.ByggId = bId;
-                    label.GpsNorth = gpsNorthTb!.Text;
-                    label.GpsEast = gpsEastTb!.Text;
-                }
-
-                SaveApplicationState();
-                dialog.Close();
-            };
-            cancelBtn.Click += (_, _) => dialog.Close();
+            ctx.borderColorBtn = borderColorBtn; ctx.bgColorBtn = bgColorBtn; ctx.nameTb = nameTb;
+            ctx.franTb = franTb; ctx.tillTb = tillTb; ctx.byTb = byTb; ctx.byggIdTb = byggIdTb;
+            ctx.gpsNorthTb = gpsNorthTb; ctx.gpsEastTb = gpsEastTb;
+            ctx.attGoraTb = attGoraTb; ctx.fritextTb = fritextTb; ctx.klarCb = klarCb;
+            addPhotoBtn.Click += ctx.OnAddPhotoClick;
+            okBtn.Click += ctx.OnSaveClick;
+            cancelBtn.Click += ctx.OnCancelClick;
 
             dialog.Content = root;
 
             var tcs = new TaskCompletionSource();
-            dialog.Closed += (_, _) => tcs.TrySetResult();
+            ctx.tcs = tcs;
+            dialog.Closed += ctx.OnDialogClosed;
 
             dialog.Show(this);
             await tcs.Task;
@@ -370,6 +263,7 @@ namespace Bygdeinventering_Pro
             l1.SetGroupColor(color);
             l2.SetGroupColor(color);
             _parentOf[l1] = l2;
+            l1.LinkTo(Guid.Parse(l2.UUID));
             DrawConnectionLine(l1, l2, l2.CustomBorderColor);
             SaveApplicationState();
         }

@@ -149,7 +149,7 @@ namespace Bygdeinventering_Pro
                 Name = "cmbSelectBy",
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Center,
-                DisplayMemberBinding = new Binding("Name")
+                DisplayMemberBinding = new Binding("By_Namn")
             };
             nameScope.Register("cmbSelectBy", cmbSelectBy);
             cmbSelectBy.SelectionChanged += CmbSelectBy_SelectionChanged;

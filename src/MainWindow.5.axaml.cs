@@ -32,9 +32,19 @@ namespace Bygdeinventering_Pro
 {
     public partial class MainWindow : Window
     {
-        private void InitializeComponent()
+        // Lägger till foton (sökvägar) på etiketten, uppdaterar tumnageln och sparar
+        internal void AddPhotos(BuildingLabel label, IEnumerable<string> paths)
         {
-            AvaloniaXamlLoader.Load(this);
+            foreach (var path in paths)
+                label.Photos.Add(new PhotoData { ImagePath = path, OriginalFileName = System.IO.Path.GetFileName(path) });
+            label.UpdateThumbnail();
+            SaveApplicationState();
+        }
+
+        // Typordet i etikettens namn ("Hus 3" ger "Hus"), nyckeln i _typeColors
+        private static string GetBuildingType(string text)
+        {
+            return text.Trim().Split(' ')[0];
         }
 
         // State shared by the context menu of one label
@@ -328,6 +338,91 @@ namespace Bygdeinventering_Pro
             {
                 tcs.TrySetResult();
             }
+
+            internal async void OnAddPhotoClick(object sender, RoutedEventArgs e)
+            {
+                var files = await dialog.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+                {
+                    Title = "Välj foto",
+                    AllowMultiple = true,
+                    FileTypeFilter = new[] { new FilePickerFileType("Bilder") { Patterns = new[] { "*.png", "*.jpg", "*.jpeg", "*.bmp" } } }
+                });
+                var paths = new List<string>();
+                foreach (var file in files)
+                {
+                    if (file.TryGetLocalPath() is string path)
+                        paths.Add(path);
+                }
+                if (paths.Count == 0) return;
+                window.AddPhotos(label, paths);
+                RefreshPhotos();
+            }
+        }
+
+        // Tillstånd för ett foto i redigeringsdialogens galleri
+        private sealed class PhotoThumbContext
+        {
+            public EditLabelContext context;
+            public PhotoData photo;
+            public int i;
+            public Grid thumbGrid;
+
+            internal void AddImage(Image img)
+            {
+                thumbGrid.Children.Add(img);
+            }
+
+            internal void OnViewClick(object sender, RoutedEventArgs e)
+            {
+                var win = new Window
+                {
+                    Title = string.IsNullOrWhiteSpace(photo.Caption) ? photo.OriginalFileName : photo.Caption,
+                    Width = 900,
+                    Height = 700,
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner
+                };
+                try
+                {
+                    using var fs = File.OpenRead(photo.ImagePath);
+                    win.Content = new Image { Source = new Bitmap(fs), Stretch = Stretch.Uniform };
+                }
+                catch
+                {
+                    win.Content = new TextBlock { Text = "Kan ej visa bild", Margin = new Thickness(20) };
+                }
+                win.Show(context.dialog);
+            }
+
+            internal async void OnEditClick(object sender, RoutedEventArgs e)
+            {
+                var caption = await context.window.PromptTextAsync("Redigera bildtext", "Bildtext:", photo.Caption, context.dialog);
+                if (caption == null) return;
+                photo.Caption = caption;
+                Changed();
+            }
+
+            internal void OnDeleteClick(object sender, RoutedEventArgs e)
+            {
+                context.label.Photos.RemoveAt(i);
+                Changed();
+            }
+
+            private void Changed()
+            {
+                context.RefreshPhotos();
+                context.label.UpdateThumbnail();
+                context.window.SaveApplicationState();
+            }
+        }
+    }
+
+    internal static class ControlExtensions
+    {
+        // Kör en åtgärd på objektet och lämnar det vidare (för kedjade anrop)
+        public static T Also<T>(this T obj, Action<T> action)
+        {
+            action(obj);
+            return obj;
         }
     }
 }

@@ -3,7 +3,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Bygdeinventering_Pro.Controls;
-using Bygdeinventering_Pro.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,7 +29,7 @@ public partial class MainWindow
         foreach (var other in _labels.Where(l => l != label))
         {
             var item = new MenuItem { Header = other.LabelText };
-            item.Click += (_, _) => DrawConnection(label, other);
+            item.Click += (_, _) => LinkLabels(label, other);
             linkMenu.Items.Add(item);
         }
         context.Items.Add(linkMenu);
@@ -110,6 +109,8 @@ public partial class MainWindow
                 l2.ConnectedLines.Remove(line);
             }
         }
+        l1.UnlinkFrom(Guid.Parse(l2.UUID));
+        l2.UnlinkFrom(Guid.Parse(l1.UUID));
         SaveApplicationState();
     }
 
@@ -121,12 +122,14 @@ public partial class MainWindow
             {
                 var other = pair.Item1 == label ? pair.Item2 : pair.Item1;
                 other.ConnectedLines.Remove(line);
+                other.UnlinkFrom(Guid.Parse(label.UUID));
             }
             mainCanvas.Children.Remove(line);
             _connectionLines.Remove(line);
             _lineConnections.Remove(line);
         }
         label.ConnectedLines.Clear();
+        label.ClearLinks();
         SaveApplicationState();
     }
     #endregion

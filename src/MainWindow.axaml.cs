@@ -420,5 +420,285 @@ namespace Bygdeinventering_Pro
                 }
             }
         }
-    }
+    
+        // ==================== ETIKETTER PÅ CANVAS ====================
+        private const double MinZoom = 0.05;
+        private const double MaxZoom = 4.0;
+
+        // Nästa lediga nummer bland etiketterna "{type} N"
+        private int GetNextNumber(string type)
+        {
+            int number = 1;
+            while (_labels.Any(l => l.LabelText == $"{type} {number}"))
+                number++;
+            return number;
+        }
+
+        private void SubscribeLabelEvents(BuildingLabel label)
+        {
+            label.RightClicked += Label_RightClicked;
+            label.DragStarted += Label_DragStarted;
+            label.DragMoved += Label_DragMoved;
+            label.DragDropped += Label_DragDropped;
+        }
+
+        private void Label_DragStarted(object? sender, EventArgs e)
+        {
+            if (sender is not BuildingLabel label) return;
+            _currentlyDraggedLabel = label;
+            StartGhostHoverTimer();
+        }
+
+        private void Label_DragMoved(object? sender, PointerEventArgs e)
+        {
+            if (sender is not BuildingLabel label) return;
+            if (!label.IsInCanvas)
+            {
+                // Från panelen: etiketten flyttar in i canvasen när pekaren når den
+                if (!IsPointOnCanvas(e)) return;
+                unplacedPanel.Children.Remove(label);
+                label.IsInCanvas = true;
+                mainCanvas.Children.Add(label);
+                label.StartExternalDrag(e);
+                Label_DragStarted(label, e);
+            }
+            Point canvasPos = e.GetPosition(mainCanvas);
+            PlaceLabelDuringDrag(label,
+                canvasPos.X - label.Width / 2,
+                canvasPos.Y - label.Height / 2);
+        }
+
+        private void Label_DragDropped(object? sender, PointerReleasedEventArgs e)
+        {
+            // Ett klick utan drag flyttar ingenting
+            if (sender is not BuildingLabel label || !ReferenceEquals(label, _currentlyDraggedLabel)) return;
+            StopGhostHoverTimer();
+
+            if (IsPointOnCanvas(e))
+            {
+                Point canvasPos = e.GetPosition(mainCanvas);
+                PlaceLabel(label,
+                    canvasPos.X - label.Width / 2,
+                    canvasPos.Y - label.Height / 2);
+            }
+            else
+            {
+                mainCanvas.Children.Remove(label);
+                label.IsInCanvas = false;
+                unplacedPanel.Children.Add(label);
+            }
+            ClearHover();
+            _currentlyDraggedLabel = null;
+            SaveApplicationState();
+        }
+
+        // Slutlig placering, inom mainCanvas
+        private void PlaceLabel(BuildingLabel label, double x, double y)
+        {
+            PlaceLabelDuringDrag(label,
+                Math.Clamp(x, 0, Math.Max(0, mainCanvas.Width - label.Width)),
+                Math.Clamp(y, 0, Math.Max(0, mainCanvas.Height - label.Height)));
+        }
+
+        private void PlaceLabelDuringDrag(BuildingLabel label, double x, double y)
+        {
+            Canvas.SetLeft(label, x);
+            Canvas.SetTop(label, y);
+            foreach (var line in label.ConnectedLines)
+                UpdateLinePosition(line);
+        }
+
+        private bool IsPointOnCanvas(PointerEventArgs e)
+        {
+            return new Rect(mainCanvasBorder.Bounds.Size).Contains(e.GetPosition(mainCanvasBorder));
+        }
+
+        private void ClearHover()
+        {
+            if (_currentHoverTarget != null)
+                _currentHoverTarget.Background = new SolidColorBrush(_currentHoverTarget.CustomBackgroundColor);
+            if (_currentlyDraggedLabel != null)
+                _currentlyDraggedLabel.Background = new SolidColorBrush(_currentlyDraggedLabel.CustomBackgroundColor);
+            _currentHoverTarget = null;
+            _hoverStartTime = null;
+            _pendingLinkTarget = null;
+        }
+
+        // ==================== ZOOM OCH PANORERING ====================
+        private void SetupGridBackground()
+        {
+            viewportGrid.GridVisible = _gridVisible;
+            ApplyTransform();
+        }
+
+        // Zoomar så att canvaspunkten ligger kvar under skärmpunkten
+        private void ZoomAround(double zoom, Point screen, Point canvas)
+        {
+            _zoomLevel = Math.Clamp(zoom, MinZoom, MaxZoom);
+            _panOffsetX = screen.X - canvas.X * _zoomLevel;
+            _panOffsetY = screen.Y - canvas.Y * _zoomLevel;
+            ApplyTransform();
+        }
+
+        private Point ScreenToCanvas(Point screen)
+        {
+            return new Point((screen.X - _panOffsetX) / _zoomLevel, (screen.Y - _panOffsetY) / _zoomLevel);
+        }
+
+        private void Canvas_PointerWheelChanged(object? sender, PointerWheelEventArgs e)
+        {
+            // Samma fokuspunkt under en hel serie hjulsteg
+            if (_zoomFocusScreen == null)
+            {
+                _zoomFocusScreen = e.GetPosition(mainCanvasBorder);
+                _zoomFocusCanvas = ScreenToCanvas(_zoomFocusScreen.Value);
+            }
+            ZoomAround(_zoomLevel * Math.Pow(1.1, e.Delta.Y), _zoomFocusScreen.Value, _zoomFocusCanvas);
+
+            _zoomResetTimer ??= new DispatcherTimer(TimeSpan.FromMilliseconds(300), DispatcherPriority.Normal, (_, _) =>
+            {
+                _zoomResetTimer?.Stop();
+                _zoomFocusScreen = null;
+            });
+            _zoomResetTimer.Stop();
+            _zoomResetTimer.Start();
+            e.Handled = true;
+        }
+
+        private void Canvas_PointerPressed(object? sender, PointerPressedEventArgs e)
+        {
+            // Pekskärm panorerar med scroll-gesten
+            if (e.Pointer.Type != PointerType.Mouse) return;
+            _isPanning = true;
+            _lastMousePosition = e.GetPosition(mainCanvasBorder);
+            e.Pointer.Capture(mainCanvasBorder);
+            e.Handled = true;
+        }
+
+        private void Canvas_PointerMoved(object? sender, PointerEventArgs e)
+        {
+            if (!_isPanning) return;
+            Point pos = e.GetPosition(mainCanvasBorder);
+            _panOffsetX += pos.X - _lastMousePosition.X;
+            _panOffsetY += pos.Y - _lastMousePosition.Y;
+            _lastMousePosition = pos;
+            ApplyTransform();
+        }
+
+        private void Canvas_PointerReleased(object? sender, PointerReleasedEventArgs e)
+        {
+            if (!_isPanning) return;
+            _isPanning = false;
+            e.Pointer.Capture(null);
+        }
+
+        private void OnScrollGesture(object? sender, ScrollGestureEventArgs e)
+        {
+            _panOffsetX -= e.Delta.X;
+            _panOffsetY -= e.Delta.Y;
+            ApplyTransform();
+            e.Handled = true;
+        }
+
+        private void OnScrollGestureEnded(object? sender, ScrollGestureEndedEventArgs e)
+        {
+            _pinchActive = false;
+            e.Handled = true;
+        }
+
+        private void OnPinch(object? sender, PinchEventArgs e)
+        {
+            if (!_pinchActive)
+            {
+                _pinchActive = true;
+                _pinchStartZoom = _zoomLevel;
+                _pinchFocusScreen = e.ScaleOrigin;
+                _pinchFocusCanvas = ScreenToCanvas(_pinchFocusScreen);
+            }
+            ZoomAround(_pinchStartZoom * e.Scale, _pinchFocusScreen, _pinchFocusCanvas);
+            e.Handled = true;
+        }
+
+        // ==================== MENYER ====================
+        private void MenuItem_ToggleGrid_Click(object? sender, RoutedEventArgs e)
+        {
+            _gridVisible = !_gridVisible;
+            viewportGrid.GridVisible = _gridVisible;
+            menuToggleGrid.Header = _gridVisible ? "_Släck rutnät" : "_Tänd rutnät";
+        }
+
+        private void ApplyTheme(bool dark)
+        {
+            _isDarkTheme = dark;
+            Application.Current!.RequestedThemeVariant = dark ? ThemeVariant.Dark : ThemeVariant.Light;
+        }
+
+        private void MenuItem_ThemeLight_Click(object? sender, RoutedEventArgs e)
+        {
+            ApplyTheme(false);
+            SaveApplicationState();
+        }
+
+        private void MenuItem_ThemeDark_Click(object? sender, RoutedEventArgs e)
+        {
+            ApplyTheme(true);
+            SaveApplicationState();
+        }
+
+        private void MenuItem_Print_Click(object? sender, RoutedEventArgs e)
+        {
+            _ = PrintCanvasAsync();
+        }
+
+        private void MenuItem_Exit_Click(object? sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        private void MenuItem_Functions_Click(object? sender, RoutedEventArgs e)
+        {
+            _ = ShowMessageAsync(
+                "Byar\n" +
+                "• Ny by – skapar en by. Listan bredvid väljer vilken by som visas.\n" +
+                "• Ta bort by – tar bort den valda byn med dess byggnader.\n\n" +
+                "Byggnader\n" +
+                "• Klick på Lägg till hus/torp/ägare – byggnaden hamnar bland oplacerade byggnader.\n" +
+                "• Dra från knappen till kartan – byggnaden placeras där den släpps.\n" +
+                "• Dra en byggnad – flyttar den. Släppt utanför kartan hamnar den bland oplacerade.\n" +
+                "• Håll en byggnad över en annan i en sekund – de länkas.\n" +
+                "• Högerklick eller långt tryck – Redigera..., Länka med..., Koppla bort från..., Radera.\n\n" +
+                "Kartan\n" +
+                "• Mushjul eller nypning – zoomar kring pekaren.\n" +
+                "• Dra i tom yta, eller två fingrar – panorerar.\n" +
+                "• Fältet under kartan – visar och döljer Lantmäteriets karta.\n\n" +
+                "Tangenter\n" +
+                "• F1 – den här listan.\n" +
+                "• Ctrl+P – skriv ut kartan.",
+                "Funktioner");
+        }
+
+        private void MenuItem_Manual_Click(object? sender, RoutedEventArgs e)
+        {
+            _ = ShowMessageAsync(
+                "1. Skapa en by med Ny by och ge den ett namn.\n" +
+                "2. Lägg till byggnader med Lägg till hus, torp eller ägare.\n" +
+                "3. Dra byggnaderna till sin plats på kartan.\n" +
+                "4. Länka byggnader som hör ihop: håll den ena över den andra i en sekund, eller välj Länka med... i menyn.\n" +
+                "5. Högerklicka och välj Redigera... för uppgifter, färger, foton och GPS (SWEREF 99 TM).\n" +
+                "6. Visa på karta öppnar Lantmäteriets karta vid koordinaterna.\n" +
+                "7. Skriv ut kartan med Arkiv > Skriv ut karta..., ett kort med Skriv ut i Redigera.\n" +
+                "8. Spara en kopia med Verktyg > Exportera data... och läs in den med Importera data....\n\n" +
+                "Allt sparas automatiskt.",
+                "Manual");
+        }
+
+        private void MenuItem_About_Click(object? sender, RoutedEventArgs e)
+        {
+            var version = typeof(MainWindow).Assembly.GetName().Version?.ToString(3);
+            _ = ShowMessageAsync(
+                $"Bygdeinventering Pro\nVersion {version}\n\n" +
+                "Inventering av bygdens byggnader: byar, hus, torp och ägare.",
+                "Om Bygdeinventering Pro");
+        }
+}
 }

@@ -11,7 +11,7 @@ using Bygdeinventering_Pro.Models;
 
 namespace Bygdeinventering_Pro.Controls
 {
-    public class BuildingLabel : Border
+    public partial class BuildingLabel : Border
     {
         // Marginal layout
         private const double MarginLabelWidth = 190;
@@ -35,7 +35,7 @@ namespace Bygdeinventering_Pro.Controls
         public Color GroupColor { get; set; } = Colors.Gray; // Gruppfärg för polylingrupper
 
         // Kopplade linjer - kan ha flera förgåendepunkter och efterföljande
-        public List<Line>? ConnectedLines { get; set; }    // Kopplade linjer (flera möjliga)
+        public List<Line> ConnectedLines { get; set; } = new();    // Kopplade linjer (flera möjliga)
 
         public event EventHandler? DragStarted;
         public event EventHandler? DragEnded;
@@ -58,6 +58,43 @@ namespace Bygdeinventering_Pro.Controls
         public List<PhotoData> Photos { get; set; } = new();
         public string GpsNorth { get; set; } = "";
         public string GpsEast { get; set; } = "";
+
+        /// <summary>
+        /// Bygger etikettens innehåll: tumnagelkolumnen till vänster, texten och
+        /// de fyra statusrutorna (Klar, Fritext, Att göra, GPS) till höger.
+        /// </summary>
+        public BuildingLabel(string text)
+        {
+            LabelText = text;
+
+            var mainGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("0,*") };
+            mainGrid.Children.Add(new Border { Name = "ThumbnailBorder", ClipToBounds = true, Margin = new Thickness(4) });
+
+            var infoGrid = new Grid { RowDefinitions = new RowDefinitions("*,Auto"), Margin = new Thickness(4) };
+            Grid.SetColumn(infoGrid, 1);
+            infoGrid.Children.Add(new TextBlock
+            {
+                Text = text,
+                TextWrapping = TextWrapping.Wrap,
+                VerticalAlignment = VerticalAlignment.Center
+            });
+
+            var statusPanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+            Grid.SetRow(statusPanel, 1);
+            for (int i = 0; i < 4; i++)
+            {
+                statusPanel.Children.Add(new Border
+                {
+                    Width = 18,
+                    Height = 18,
+                    BorderBrush = Brushes.Gray,
+                    BorderThickness = new Thickness(1)
+                });
+            }
+            infoGrid.Children.Add(statusPanel);
+            mainGrid.Children.Add(infoGrid);
+            Child = mainGrid;
+        }
 
         public bool IsInCanvas
         {

@@ -10,7 +10,7 @@ using Bygdeinventering_Pro.Models;
 
 namespace Bygdeinventering_Pro.Controls
 {
-    public class BuildingLabel : Border
+    public partial class BuildingLabel : Border
     {
         private static readonly Dictionary<string, (Color Border, Color Bg)> TypeColors = new()
         {
@@ -24,67 +24,12 @@ namespace Bygdeinventering_Pro.Controls
 
         public string UUID { get; set; } = Guid.NewGuid().ToString();
 
-        public int ByggId { get; set; } = 0;
-
-        public bool Klar { get; set; } = false;
-
-        public string LabelText { get; set; }
-
-        public bool IsInCanvas => Parent is Canvas;
-
         public List<string> GetLinkedUUIDs()
         {
             return _linkedUUIDs.ConvertAll(g => g.ToString());
         }
 
-        public Color CustomBorderColor { get; set; }
-        public Color CustomBackgroundColor { get; set; }
-
-        public List<PhotoData> Photos { get; set; } = new List<PhotoData>();
-
-        // Additional building information fields
-        public string GpsNorth { get; set; } = "";
-        public string GpsEast { get; set; } = "";
-        public string AttGora { get; set; } = "";
-        public string Fritext { get; set; } = "";
-        public string Fran { get; set; } = "";
-        public string Till { get; set; } = "";
-        public string By { get; set; } = "";
-
         public BuildingLabel() { }
-
-        public void UpdateStatusBoxes()
-        {
-            if (Child is Grid g)
-            {
-                var statusGrid = g.Children[2] as Grid;
-                if (statusGrid != null)
-                {
-                    statusGrid.Children.Clear();
-                    statusGrid.ColumnDefinitions.Clear();
-
-                    int count = Photos.Count;
-                    if (count <= 0) return;
-
-                    for (int i = 0; i < count; i++)
-                    {
-                        statusGrid.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
-                    }
-
-                    for (int i = 0; i < count; i++)
-                    {
-                        var box = new Border
-                        {
-                            Background = new SolidColorBrush(Photos[i].StatusColor),
-                            MinHeight = 5,
-                            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Stretch
-                        };
-                        Grid.SetColumn(box, i);
-                        statusGrid.Children.Add(box);
-                    }
-                }
-            }
-        }
 
         private readonly List<Guid> _linkedUUIDs = new List<Guid>();
         public IReadOnlyList<Guid> LinkedUUIDs => _linkedUUIDs;

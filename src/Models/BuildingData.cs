@@ -35,5 +35,6 @@ namespace Bygdeinventering_Pro.Models
         public string Till { get; set; } = "";
         public string By { get; set; } = "";
         public bool Klar { get; set; } = false;
+        public bool IsInCanvas { get; set; }
     }
 }
