@@ -294,6 +294,9 @@ namespace Bygdeinventering_Pro
         void UpdateLinePosition(Line line)
         {
             if (!_lineConnections.TryGetValue(line, out var conn)) return;
+            // En etikett i panelen har ingen plats på canvasen: linjen visas först när båda är placerade
+            line.IsVisible = conn.Item1.IsInCanvas && conn.Item2.IsInCanvas;
+            if (!line.IsVisible) return;
 
             double left1 = Canvas.GetLeft(conn.Item1), top1 = Canvas.GetTop(conn.Item1);
             double left2 = Canvas.GetLeft(conn.Item2), top2 = Canvas.GetTop(conn.Item2);

@@ -25,7 +25,7 @@ namespace Bygdeinventering_Pro;
 
 public partial class MainWindow : Window
 {
-    static readonly string AppStateFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BygdeinventeringPro", "appstate.json");
+    static readonly string AppStateFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "BygdeinventeringPro", "appstate.json");
     static readonly Color[] _husColors = new[] {
         Color.FromRgb(180, 60, 60),  Color.FromRgb(40, 100, 160), Color.FromRgb(50, 130, 70),
         Color.FromRgb(150, 90, 180), Color.FromRgb(190, 120, 30), Color.FromRgb(30, 140, 140),
@@ -304,6 +304,8 @@ public partial class MainWindow : Window
 
     void UpdateByComboBox()
     {
+        // Ingen gammal markering får följa med till den nya listan
+        cmbSelectBy.SelectedItem = null;
         cmbSelectBy.ItemsSource = _byar.ToList();
         cmbSelectBy.SelectedItem = _currentBy;
         txtPlaceholder.IsVisible = _currentBy == null;

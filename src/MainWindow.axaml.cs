@@ -486,6 +486,8 @@ namespace Bygdeinventering_Pro
                 mainCanvas.Children.Remove(label);
                 label.IsInCanvas = false;
                 unplacedPanel.Children.Add(label);
+                foreach (var line in label.ConnectedLines)
+                    UpdateLinePosition(line);
             }
             ClearHover();
             _currentlyDraggedLabel = null;
