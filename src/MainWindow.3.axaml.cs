@@ -208,7 +208,7 @@ public partial class MainWindow : Window
 
     async Task<bool> ShowButtonsAsync(string message, string title, params string[] buttons)
     {
-        var dlg = CreateDialog(title, 420, 160, false);
+        var dlg = CreateDialog(title, 420, double.NaN, false);
         dlg.SizeToContent = SizeToContent.Height;
         int chosen = -1;
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
