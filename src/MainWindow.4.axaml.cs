@@ -24,6 +24,8 @@ namespace Bygdeinventering_Pro
         private Border btnAddTorp;
         private Border btnAddAgare;
         private StackPanel unplacedPanel;
+        private Border toolbarBorder;
+        private Border unplacedBorder;
         private Border mainCanvasBorder;
         private ViewportGrid viewportGrid;
         private Border viewbox;
@@ -107,7 +109,7 @@ namespace Bygdeinventering_Pro
             menu.Items.Add(hjalpMenu);
 
             // ---------------- Village toolbar ----------------
-            var toolbarBorder = new Border
+            toolbarBorder = new Border
             {
                 Background = SolidColorBrush.Parse("#F0F0F0"),
                 BorderBrush = SolidColorBrush.Parse("#CCCCCC"),
@@ -220,7 +222,7 @@ namespace Bygdeinventering_Pro
             Grid.SetRow(workGrid, 2);
             rootGrid.Children.Add(workGrid);
 
-            var unplacedBorder = new Border
+            unplacedBorder = new Border
             {
                 Background = SolidColorBrush.Parse("#FAFAFA"),
                 BorderBrush = SolidColorBrush.Parse("#CCCCCC"),
@@ -296,6 +298,8 @@ namespace Bygdeinventering_Pro
                 Name = "mainCanvas",
                 Width = 2000,
                 Height = 2000,
+                HorizontalAlignment = HorizontalAlignment.Left,
+                VerticalAlignment = VerticalAlignment.Top,
                 Background = SolidColorBrush.Parse("#00FFFFFF")
             };
             nameScope.Register("mainCanvas", mainCanvas);
@@ -367,6 +371,7 @@ namespace Bygdeinventering_Pro
                 Child = new TextBlock
                 {
                     Text = text,
+                    Foreground = Brushes.Black,
                     VerticalAlignment = VerticalAlignment.Center
                 }
             };

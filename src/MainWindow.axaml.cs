@@ -633,6 +633,9 @@ namespace Bygdeinventering_Pro
         {
             _isDarkTheme = dark;
             Application.Current!.RequestedThemeVariant = dark ? ThemeVariant.Dark : ThemeVariant.Light;
+            // I mörkt tema tar verktygsfältet och panelen temats bakgrund
+            toolbarBorder.Background = dark ? null : SolidColorBrush.Parse("#F0F0F0");
+            unplacedBorder.Background = dark ? null : SolidColorBrush.Parse("#FAFAFA");
         }
 
         private void MenuItem_ThemeLight_Click(object? sender, RoutedEventArgs e)

@@ -75,6 +75,7 @@ namespace Bygdeinventering_Pro.Controls
             infoGrid.Children.Add(new TextBlock
             {
                 Text = text,
+                Foreground = Brushes.Black,
                 TextWrapping = TextWrapping.Wrap,
                 VerticalAlignment = VerticalAlignment.Center
             });

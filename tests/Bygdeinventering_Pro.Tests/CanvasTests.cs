@@ -35,6 +35,17 @@ public class CanvasTests
     }
 
     [AvaloniaFact]
+    public void A_drop_at_three_quarters_of_the_work_area_lands_there_with_the_canvas_origin_at_its_top_left()
+    {
+        var w = UI.OpenWithBy();
+        var border = w.Named<Border>("mainCanvasBorder");
+        AssertNear(border.TranslatePoint(default, w)!.Value, w.Named<Canvas>("mainCanvas").TranslatePoint(default, w)!.Value, 0.5);
+
+        var drop = border.TranslatePoint(new Point(border.Bounds.Width * 0.75, border.Bounds.Height * 0.75), w)!.Value;
+        AssertNear(drop, w.Center(w.AddByDrag("btnAddHus", drop)));
+    }
+
+    [AvaloniaFact]
     public void With_no_village_nothing_is_added()
     {
         var w = UI.Open();

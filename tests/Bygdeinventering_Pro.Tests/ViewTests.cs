@@ -1,11 +1,13 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Bygdeinventering_Pro.Controls;
 
 namespace Bygdeinventering_Pro.Tests;
@@ -71,9 +73,13 @@ public class ViewTests
     [AvaloniaFact]
     public void The_dark_theme_item_switches_the_theme()
     {
-        var w = UI.Open();
+        var w = UI.OpenWithBy();
+        var hus = w.AddByClick("btnAddHus");
         w.ClickMenu("🌙 _Mörkt tema");
+        Dispatcher.UIThread.RunJobs();
         Assert.Equal(ThemeVariant.Dark, Application.Current!.RequestedThemeVariant);
+        Assert.True(Contrast(w.Named<TextBlock>("txtCurrentBy")) >= 3);
+        Assert.True(Contrast(hus.GetVisualDescendants().OfType<TextBlock>().First()) >= 3);
         w.ClickMenu("_Ljust tema");
         Assert.Equal(ThemeVariant.Light, Application.Current.RequestedThemeVariant);
     }
@@ -90,6 +96,19 @@ public class ViewTests
 
         Assert.True(File.Exists(png));
         Assert.True(w.OwnedWindows.Count == 0 || w.LastDialog().Shows("Kunde inte skriva ut"));
+    }
+
+    // Kontrasten (WCAG) mellan texten och den första synliga bakgrunden bakom den
+    private static double Contrast(TextBlock text)
+    {
+        var back = text.GetVisualAncestors()
+            .Select(v => v switch { Border b => b.Background, Panel p => p.Background, TemplatedControl c => c.Background, _ => null })
+            .OfType<ISolidColorBrush>().First(b => b.Color.A > 0).Color;
+        static double L(Color c) => new[] { c.R, c.G, c.B }.Select(v => v / 255.0)
+            .Select(v => v <= 0.03928 ? v / 12.92 : Math.Pow((v + 0.055) / 1.055, 2.4))
+            .Zip(new[] { 0.2126, 0.7152, 0.0722 }, (v, k) => v * k).Sum();
+        double a = L(((ISolidColorBrush)text.Foreground!).Color), b = L(back);
+        return (Math.Max(a, b) + 0.05) / (Math.Min(a, b) + 0.05);
     }
 
     private static double Zoom(Window w) =>
