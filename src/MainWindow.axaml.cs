@@ -420,7 +420,7 @@ namespace Bygdeinventering_Pro
                 }
             }
         }
-    
+
         // ==================== ETIKETTER PÅ CANVAS ====================
         private const double MinZoom = 0.05;
         private const double MaxZoom = 4.0;
@@ -705,5 +705,5 @@ namespace Bygdeinventering_Pro
                 "Inventering av bygdens byggnader: byar, hus, torp och ägare.",
                 "Om Bygdeinventering Pro");
         }
-}
+    }
 }
