@@ -429,7 +429,7 @@ public partial class MainWindow : Window
                 {
                     var photo = label.Photos[i];
                     if (string.IsNullOrEmpty(photo.ImageData)) continue;
-                    photo.ImageFileName = $"{label.UUID}_{i}{Path.GetExtension(photo.OriginalFileName)}";
+                    photo.ImageFileName = Path.GetFileName($"{label.UUID}_{i}{Path.GetExtension(photo.OriginalFileName)}");
                     photo.ImagePath = Path.Combine(DataFolder, photo.ImageFileName);
                     File.WriteAllBytes(photo.ImagePath, Convert.FromBase64String(photo.ImageData));
                 }
@@ -482,7 +482,15 @@ public partial class MainWindow : Window
         if (path == null) return;
 
         _lastExportFolder = Path.GetDirectoryName(path);
-        ExportData(path);
+        try
+        {
+            ExportData(path);
+        }
+        catch (Exception ex)
+        {
+            await ShowMessageAsync($"Kunde inte exportera:\n{ex.Message}", "Fel");
+            return;
+        }
         await ShowMessageAsync($"Data exporterad till:\n{path}", "Exportera data");
     }
 
@@ -528,6 +536,9 @@ public partial class MainWindow : Window
         AppState state;
         using (var stream = zip.GetEntry(Path.GetFileName(AppStateFilePath))!.Open())
             state = JsonSerializer.Deserialize<AppState>(stream, VBy.JsonOptions)!;
+        // Byarnas filer ska ligga direkt i datamappen
+        if (state.Byar.Any(b => Path.GetDirectoryName(Path.GetFullPath(Path.Combine(DataFolder, b.Filnamn))) != Path.GetFullPath(DataFolder)))
+            throw new InvalidDataException("Arkivet pekar ut en fil utanför datamappen.");
 
         SaveApplicationState();
         Directory.CreateDirectory(DataFolder);

@@ -102,6 +102,10 @@ namespace Bygdeinventering_Pro
                 InputElement.PinchEvent,
                 OnPinch,
                 RoutingStrategies.Bubble | RoutingStrategies.Direct);
+            mainCanvasBorder.AddHandler(
+                InputElement.PinchEndedEvent,
+                OnPinchEnded,
+                RoutingStrategies.Bubble | RoutingStrategies.Direct);
             KeyDown += Window_KeyDown;
 
             LoadApplicationState();
@@ -618,6 +622,12 @@ namespace Bygdeinventering_Pro
                 _pinchFocusCanvas = ScreenToCanvas(_pinchFocusScreen);
             }
             ZoomAround(_pinchStartZoom * e.Scale, _pinchFocusScreen, _pinchFocusCanvas);
+            e.Handled = true;
+        }
+
+        private void OnPinchEnded(object? sender, PinchEndedEventArgs e)
+        {
+            _pinchActive = false;
             e.Handled = true;
         }
 

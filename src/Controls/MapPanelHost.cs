@@ -93,6 +93,7 @@ namespace Bygdeinventering_Pro.Controls
         {
             if (_initialized || _initializing) return;
             if (_hwnd == nint.Zero) return;
+            _initializing = true;
 
             // Vänta tills HWND har känd storlek (undviker att skapa controller med storlek 0x0)
             for (int i = 0; i < 50; i++)
@@ -101,8 +102,6 @@ namespace Bygdeinventering_Pro.Controls
                     break;
                 await Task.Delay(50);
             }
-
-            _initializing = true;
 
             try
             {
@@ -122,8 +121,6 @@ namespace Bygdeinventering_Pro.Controls
             }
             catch (Exception)
             {
-                _initializing = false;
-
                 // Fallback: öppna i standardwebbläsaren om WebView2 ej finns
                 if (_pendingUrl != "about:blank")
                 {

@@ -4,6 +4,9 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Styling;
 using Bygdeinventering_Pro.Controls;
 using Bygdeinventering_Pro.Models;
+using Bygdeinventering_Pro.Serialization;
+using System.IO.Compression;
+using System.Text.Json;
 
 namespace Bygdeinventering_Pro.Tests;
 
@@ -114,6 +117,32 @@ public class ByTests
         Assert.Equal(new[] { "Hus 1" }, empty.Unplaced().Select(l => l.LabelText));
         combo.SelectedIndex = 1;
         Assert.Equal(new[] { "Torp 1" }, empty.Unplaced().Select(l => l.LabelText));
+
+        // Namn med mappdelar skriver ingenting utanför datamappen
+        Assert.Throws<InvalidDataException>(() => empty.ImportData(Archive("../utanfor.json", Guid.NewGuid().ToString())));
+        Assert.False(File.Exists(Path.Combine(UI.DataFolder, "..", "utanfor.json")));
+        Assert.Equal(2, combo.ItemCount);
+        empty.ImportData(Archive("by_fjarr.json", "../foto"));
+        combo.SelectedIndex = 2;
+        var photo = empty.Label("Hus 1").Photos.Single();
+        Assert.Equal(UI.DataFolder, Path.GetDirectoryName(photo.ImagePath));
+        Assert.True(File.Exists(photo.ImagePath));
+    }
+
+    // Ett arkiv med byn Fjärrby i filen filnamn och en byggnad med ett foto
+    private static string Archive(string filnamn, string uuid)
+    {
+        var zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
+        using var archive = ZipFile.Open(zip, ZipArchiveMode.Create);
+        void Write(string name, object value)
+        {
+            using var stream = archive.CreateEntry(name).Open();
+            JsonSerializer.Serialize(stream, value, ByProject.JsonOptions);
+        }
+        Write("appstate.json", new AppState { Byar = { new By { By_Namn = "Fjärrby", Filnamn = filnamn } } });
+        var photo = new PhotoData { OriginalFileName = "a.png", ImageData = Convert.ToBase64String(File.ReadAllBytes(UI.MakePng())) };
+        Write(filnamn, new ByProject { Buildings = { new BuildingData { UUID = uuid, LabelText = "Hus 1", Photos = { photo } } } });
+        return zip;
     }
 
     private static Border Thumbnail(BuildingLabel label) =>

@@ -32,6 +32,20 @@ public class ViewTests
     }
 
     [AvaloniaFact]
+    public void Each_pinch_zooms_from_where_the_last_one_ended()
+    {
+        var w = UI.Open();
+        var border = w.Named<Border>("mainCanvasBorder");
+        border.RaiseEvent(new PinchEventArgs(2, new Point(200, 150)));
+        border.RaiseEvent(new PinchEndedEventArgs());
+        var zoom = Zoom(w);
+
+        border.RaiseEvent(new PinchEventArgs(2, new Point(300, 200)));
+
+        Assert.Equal(zoom * 2, Zoom(w), 6);
+    }
+
+    [AvaloniaFact]
     public void Dragging_the_empty_canvas_pans_it()
     {
         var w = UI.Open();
