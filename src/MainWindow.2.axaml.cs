@@ -28,7 +28,7 @@ namespace Bygdeinventering_Pro
             root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-            // تقسم الشاشة إلى نظامين (فوتو | نموذج) في صف
+            // Dialogen delas i två kolumner (foton | formulär) på en rad
             var mainGrid = new Grid();
             mainGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(280) });
             mainGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
@@ -36,7 +36,7 @@ namespace Bygdeinventering_Pro
             Grid.SetRow(mainGrid, 0);
             root.Children.Add(mainGrid);
 
-            // نظام الفوتو
+            // Fotokolumnen
             var photosGrid = new Grid();
             photosGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             photosGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -54,7 +54,7 @@ namespace Bygdeinventering_Pro
 
             RefreshPhotoGallery();
 
-            // الحقول (نموذج) في عمود أكبر
+            // Fälten (formuläret) i den bredare kolumnen
             var formGrid = new Grid();
             formGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             formGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -66,7 +66,7 @@ namespace Bygdeinventering_Pro
             var nameTb = AddField("Namn:", label.LabelText, 0);
             formGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-            // الألوان
+            // Färgerna
             var colorsLabel = new TextBlock
             {
                 Text = "Färger:",

@@ -68,7 +68,7 @@ namespace Bygdeinventering_Pro
                 .Select(l => l.CustomBorderColor)
                 .ToHashSet();
 
-            // Leta första color som inte är i bruk
+            // Leta första färg som inte är i bruk
             var unused = _husColors.FirstOrDefault(c => !used.Contains(c));
 
             // Om alla är i bruk, välj utifrån antalet hus
@@ -176,11 +176,11 @@ namespace Bygdeinventering_Pro
                 return;
             }
 
-            // ── 1. AUTO-NUMMER ──────────────────────────────────────────────
+            // ── AUTO-NUMMER ─────────────────────────────────────────────────
             string text = $"{type} {GetNextNumber(type)}";
             var newLabel = new BuildingLabel(text) { IsInCanvas = true };
 
-            // ── 2. FORTLÖPANDE HUSFÄRG ──────────────────────────────────────
+            // ── FORTLÖPANDE HUSFÄRG ─────────────────────────────────────────
             Color border = type == "Hus"
                 ? GetNextHusColor()
                 : _typeColors.TryGetValue(type, out var oldColors) ? oldColors.BorderColor : Colors.Black;
@@ -198,7 +198,7 @@ namespace Bygdeinventering_Pro
             _labels.Add(newLabel);
             mainCanvas.Children.Add(newLabel);
 
-            // ── 4. GHOST-DRAG ───────────────────────────────────────────────
+            // ── GHOST-DRAG ──────────────────────────────────────────────────
             var pos = e.GetPosition(mainCanvas);
             PlaceLabel(newLabel,
                 pos.X - newLabel.Width / 2,
