@@ -295,16 +295,16 @@ namespace Bygdeinventering_Pro
         {
             if (!_lineConnections.TryGetValue(line, out var conn)) return;
             // En etikett i panelen har ingen plats på canvasen: linjen visas först när båda är placerade
-            line.IsVisible = conn.Item1.IsInCanvas && conn.Item2.IsInCanvas;
+            line.IsVisible = conn.From.IsInCanvas && conn.To.IsInCanvas;
             if (!line.IsVisible) return;
 
-            double left1 = Canvas.GetLeft(conn.Item1), top1 = Canvas.GetTop(conn.Item1);
-            double left2 = Canvas.GetLeft(conn.Item2), top2 = Canvas.GetTop(conn.Item2);
-            double center1x = left1 + conn.Item1.Width / 2, center1y = top1 + conn.Item1.Height / 2;
-            double center2x = left2 + conn.Item2.Width / 2, center2y = top2 + conn.Item2.Height / 2;
+            double left1 = Canvas.GetLeft(conn.From), top1 = Canvas.GetTop(conn.From);
+            double left2 = Canvas.GetLeft(conn.To), top2 = Canvas.GetTop(conn.To);
+            double center1x = left1 + conn.From.Width / 2, center1y = top1 + conn.From.Height / 2;
+            double center2x = left2 + conn.To.Width / 2, center2y = top2 + conn.To.Height / 2;
 
-            line.StartPoint = GetEdgePoint(left1, top1, conn.Item1.Width, conn.Item1.Height, new Avalonia.Point(center2x, center2y));
-            line.EndPoint   = GetEdgePoint(left2, top2, conn.Item2.Width, conn.Item2.Height, new Avalonia.Point(center1x, center1y));
+            line.StartPoint = GetEdgePoint(left1, top1, conn.From.Width, conn.From.Height, new Avalonia.Point(center2x, center2y));
+            line.EndPoint   = GetEdgePoint(left2, top2, conn.To.Width, conn.To.Height, new Avalonia.Point(center1x, center1y));
         }
 
         private void AnimateLinkConfirmation(BuildingLabel label)

@@ -41,7 +41,7 @@ public partial class MainWindow
             foreach (var line in label.ConnectedLines)
             {
                 if (_lineConnections.TryGetValue(line, out var pair))
-                    connectedLabels.Add(pair.Item1 == label ? pair.Item2 : pair.Item1);
+                    connectedLabels.Add(pair.From == label ? pair.To : pair.From);
             }
             foreach (var other in connectedLabels)
             {
@@ -78,10 +78,10 @@ public partial class MainWindow
             if (!_lineConnections.TryGetValue(line, out var pair)) continue;
 
             BuildingLabel child;
-            if (pair.Item2 == source && _parentOf.TryGetValue(pair.Item1, out var p1) && p1 == source)
-                child = pair.Item1;
-            else if (pair.Item1 == source && _parentOf.TryGetValue(pair.Item2, out var p2) && p2 == source)
-                child = pair.Item2;
+            if (pair.To == source && _parentOf.TryGetValue(pair.From, out var p1) && p1 == source)
+                child = pair.From;
+            else if (pair.From == source && _parentOf.TryGetValue(pair.To, out var p2) && p2 == source)
+                child = pair.To;
             else
                 continue;
             
@@ -100,7 +100,7 @@ public partial class MainWindow
         foreach (var line in l1.ConnectedLines.ToList())
         {
             if (_lineConnections.TryGetValue(line, out var pair) &&
-                ((pair.Item1 == l1 && pair.Item2 == l2) || (pair.Item1 == l2 && pair.Item2 == l1)))
+                ((pair.From == l1 && pair.To == l2) || (pair.From == l2 && pair.To == l1)))
             {
                 mainCanvas.Children.Remove(line);
                 _connectionLines.Remove(line);
@@ -120,7 +120,7 @@ public partial class MainWindow
         {
             if (_lineConnections.TryGetValue(line, out var pair))
             {
-                var other = pair.Item1 == label ? pair.Item2 : pair.Item1;
+                var other = pair.From == label ? pair.To : pair.From;
                 other.ConnectedLines.Remove(line);
                 other.UnlinkFrom(Guid.Parse(label.UUID));
             }
