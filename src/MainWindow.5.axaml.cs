@@ -148,7 +148,8 @@ namespace Bygdeinventering_Pro
                                 Height = 180,
                                 Margin = new Thickness(5)
                             };
-                            Grid.SetRow(img.Also(thumb.AddImage), 0);
+                            Grid.SetRow(img, 0);
+                            thumb.thumbGrid.Children.Add(img);
                         }
                     }
                     catch
@@ -367,11 +368,6 @@ namespace Bygdeinventering_Pro
             public int i;
             public Grid thumbGrid;
 
-            internal void AddImage(Image img)
-            {
-                thumbGrid.Children.Add(img);
-            }
-
             internal void OnViewClick(object sender, RoutedEventArgs e)
             {
                 var win = new Window
@@ -413,16 +409,6 @@ namespace Bygdeinventering_Pro
                 context.label.UpdateThumbnail();
                 context.window.SaveApplicationState();
             }
-        }
-    }
-
-    internal static class ControlExtensions
-    {
-        // Kör en åtgärd på objektet och lämnar det vidare (för kedjade anrop)
-        public static T Also<T>(this T obj, Action<T> action)
-        {
-            action(obj);
-            return obj;
         }
     }
 }
