@@ -129,7 +129,7 @@ namespace Bygdeinventering_Pro
                     var thumb = new PhotoThumbContext();
                     thumb.context = this;
                     thumb.photo = p;
-                    thumb.i = index++;
+                    thumb.index = index++;
 
                     var frame = new Border { BorderBrush = Brushes.Gray, BorderThickness = new Thickness(1) };
                     thumb.thumbGrid = new Grid();
@@ -365,7 +365,7 @@ namespace Bygdeinventering_Pro
         {
             public EditLabelContext context;
             public PhotoData photo;
-            public int i;
+            public int index;
             public Grid thumbGrid;
 
             internal void OnViewClick(object sender, RoutedEventArgs e)
@@ -399,7 +399,7 @@ namespace Bygdeinventering_Pro
 
             internal void OnDeleteClick(object sender, RoutedEventArgs e)
             {
-                context.label.Photos.RemoveAt(i);
+                context.label.Photos.RemoveAt(index);
                 Changed();
             }
 
