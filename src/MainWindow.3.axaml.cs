@@ -19,7 +19,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using VBy = Bygdeinventering_Pro.Serialization.ByProject;
 
 namespace Bygdeinventering_Pro;
 
@@ -337,10 +336,10 @@ public partial class MainWindow : Window
 
         Directory.CreateDirectory(DataFolder);
         var state = new AppState { Byar = _byar, CurrentBy = _currentBy?.By_Namn, IsDarkTheme = _isDarkTheme };
-        File.WriteAllText(AppStateFilePath, JsonSerializer.Serialize(state, VBy.JsonOptions));
+        File.WriteAllText(AppStateFilePath, JsonSerializer.Serialize(state, ByProject.JsonOptions));
         if (_currentBy == null) return;
 
-        var project = new VBy();
+        var project = new ByProject();
         foreach (var label in _labels)
         {
             foreach (var photo in label.Photos)
@@ -376,14 +375,14 @@ public partial class MainWindow : Window
                 IsInCanvas = label.IsInCanvas
             });
         }
-        File.WriteAllText(Path.Combine(DataFolder, _currentBy.Filnamn), JsonSerializer.Serialize(project, VBy.JsonOptions));
+        File.WriteAllText(Path.Combine(DataFolder, _currentBy.Filnamn), JsonSerializer.Serialize(project, ByProject.JsonOptions));
     }
 
     void LoadApplicationState()
     {
         if (!File.Exists(AppStateFilePath)) return;
 
-        var state = JsonSerializer.Deserialize<AppState>(File.ReadAllText(AppStateFilePath), VBy.JsonOptions)!;
+        var state = JsonSerializer.Deserialize<AppState>(File.ReadAllText(AppStateFilePath), ByProject.JsonOptions)!;
         _byar.Clear();
         _byar.AddRange(state.Byar);
         _isDarkTheme = state.IsDarkTheme;
@@ -398,7 +397,7 @@ public partial class MainWindow : Window
         var path = Path.Combine(DataFolder, by.Filnamn);
         if (!File.Exists(path)) return;
 
-        var project = JsonSerializer.Deserialize<VBy>(File.ReadAllText(path), VBy.JsonOptions)!;
+        var project = JsonSerializer.Deserialize<ByProject>(File.ReadAllText(path), ByProject.JsonOptions)!;
         var byUuid = new Dictionary<string, BuildingLabel>();
         _isLoadingState = true;
         try
@@ -535,7 +534,7 @@ public partial class MainWindow : Window
         using var zip = ZipFile.OpenRead(zipPath);
         AppState state;
         using (var stream = zip.GetEntry(Path.GetFileName(AppStateFilePath))!.Open())
-            state = JsonSerializer.Deserialize<AppState>(stream, VBy.JsonOptions)!;
+            state = JsonSerializer.Deserialize<AppState>(stream, ByProject.JsonOptions)!;
         // Byarnas filer ska ligga direkt i datamappen
         if (state.Byar.Any(b => Path.GetDirectoryName(Path.GetFullPath(Path.Combine(DataFolder, b.Filnamn))) != Path.GetFullPath(DataFolder)))
             throw new InvalidDataException("Arkivet pekar ut en fil utanför datamappen.");
