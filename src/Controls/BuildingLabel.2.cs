@@ -313,12 +313,12 @@ namespace Bygdeinventering_Pro.Controls
                     if (el is not StackPanel sp || sp.Children.Count < 4) continue;
 
                     // Klar
-                    if (sp.Children[0] is Border activityBox)
+                    if (sp.Children[0] is Border klarBox)
                     {
-                        activityBox.Background = Klar
+                        klarBox.Background = Klar
                             ? new SolidColorBrush(Colors.LimeGreen)
                             : new SolidColorBrush(Colors.Transparent);
-                        ToolTip.SetTip(activityBox, "Klar");
+                        ToolTip.SetTip(klarBox, "Klar");
                     }
                     // Fritext
                     if (sp.Children[1] is Border freetextBox)
