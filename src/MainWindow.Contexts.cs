@@ -97,7 +97,7 @@ namespace Bygdeinventering_Pro
         }
 
         // State of the building edit dialog
-        private sealed partial class EditLabelContext
+        private sealed class EditLabelContext
         {
             public StackPanel photoStack;
             public BuildingLabel label;
